@@ -1,6 +1,6 @@
 namespace CyteLix.Core.Models;
 
-public sealed record AppSettings
+public sealed partial class AppSettings
 {
     /// <summary>
     /// Null means no HAMLOG directory has been chosen yet.

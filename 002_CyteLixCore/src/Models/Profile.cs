@@ -20,6 +20,6 @@ public sealed class Profile
     /// New profiles default to syncing both ways with automatic sync on, so a freshly added
     /// callsign takes part in sync until the user changes it.
     /// </summary>
-    public SyncDirection Direction { get; set; } = SyncDirection.Both;
+    public SyncDirection Direction { get; set; } = SyncDirection.Bidirectional;
     public bool AutoSync { get; set; } = true;
 }

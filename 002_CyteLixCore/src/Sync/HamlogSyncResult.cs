@@ -8,5 +8,5 @@ public sealed record HamlogSyncResult(
     HamlogSyncKind Kind,
     int UpsertCount,
     bool FullResync,
-    ImportCounts Import,
+    ImportCounts? Import,
     string Message);

@@ -49,7 +49,7 @@ public sealed class GarvetiaApiClient : IGarvetiaClient
         // Any status other than "trusted", including a missing body or field, counts as needing
         // verification, so the caller will ask for a code.
         return new PreLoginResult(
-            body?.Status == "trusted" ? PreLoginStatus.Trusted : PreLoginStatus.VerificationRequired,
+            body?.Status == "trusted" ? PreLoginStatus.Trusted : PreLoginStatus.NeedsVerification,
             body?.BypassCode);
     }
 

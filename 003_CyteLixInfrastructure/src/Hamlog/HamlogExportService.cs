@@ -79,7 +79,7 @@ public sealed class HamlogExportService
         progress?.Report("garvetia から差分をエクスポート中...");
         // Only unsent changes are requested; updated records are acknowledged later through the
         // pending-ack store.
-        var jobId = await _client.StartExportAsync(callsignId, unsentOnly: true, ct);
+        var jobId = await _client.StartExportAsync(callsignId, diffOnly: true, ct);
         var status = await PollUntilDoneAsync(jobId, ct);
 
         if (status.State == WorkerJobState.Failed)
@@ -128,7 +128,7 @@ public sealed class HamlogExportService
         for (var i = 0; i < 600; i++) // 0.5 秒間隔で最大 600 回
         {
             var status = await _client.GetExportStatusAsync(jobId, ct);
-            if (status.State is WorkerJobState.Succeeded or WorkerJobState.Failed)
+            if (status.State is WorkerJobState.Completed or WorkerJobState.Failed)
             {
                 return status;
             }

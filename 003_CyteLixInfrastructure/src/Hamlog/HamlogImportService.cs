@@ -97,7 +97,7 @@ namespace CyteLix.Infrastructure.Hamlog
                 // the next poll.
                 await _store.SaveBaselineAsync(callsignId, snapshot.Bytes, ct);
                 _store.ClearPendingAck(callsignId);
-                return new HamlogSyncResult(HamlogSyncKind.NothingToSend, 0, fullResync,
+                return new HamlogSyncResult(HamlogSyncKind.NothingToUpsert, 0, fullResync,
                     null, "送信対象のレコードはありません（ベースラインを更新しました）");
             }
 
@@ -127,7 +127,7 @@ namespace CyteLix.Infrastructure.Hamlog
             string message = counts is null
                 ? $"{upserts.Count} 件を送信しました"
                 : $"新規 {counts.Inserted} / 更新 {counts.Updated} / 同一 {counts.Unchanged} / スキップ {counts.Skipped} / リジェクト {counts.Rejected}";
-            return new HamlogSyncResult(HamlogSyncKind.Synced, upserts.Count, fullResync, counts, message);
+            return new HamlogSyncResult(HamlogSyncKind.Imported, upserts.Count, fullResync, counts, message);
         }
 
         private async Task<ImportJobStatus> PollUntilDoneAsync(string jobId, CancellationToken ct)
@@ -138,7 +138,7 @@ namespace CyteLix.Infrastructure.Hamlog
             for (int i = 0; i < maxIterations; i++)
             {
                 ImportJobStatus status = await _client.GetImportStatusAsync(jobId, ct);
-                if (status.State is WorkerJobState.Succeeded or WorkerJobState.Failed) return status;
+                if (status.State is WorkerJobState.Completed or WorkerJobState.Failed) return status;
                 await Task.Delay(TimeSpan.FromMilliseconds(500), ct);
             }
             throw new TimeoutException("インポートジョブがタイムアウトしました");
