@@ -3,6 +3,8 @@ using CyteLix.Infrastructure;
 using CyteLix.Infrastructure.Concurrency;
 using CyteLix.Infrastructure.Diagnostics;
 using CyteLix.Infrastructure.Garvetia;
+using CyteLix.Infrastructure.Settings;
+using CyteLix.Core.Models;
 using Xunit;
 
 namespace CyteLix.Tests;
@@ -77,5 +79,20 @@ public class LocalStateTests
         Assert.Equal("", jar.Container.GetCookieHeader(uri));
         Assert.Empty(store.Values);
         Assert.Equal("", new CookieJar(store).Container.GetCookieHeader(uri));
+    }
+
+    [Fact]
+    public void Settings_store_loads_saved_profiles_back_and_starts_empty()
+    {
+        var store = new JsonAppSettingsStore(path: Path.Combine(HdbBuilder.TempDir(), "settings.json"));
+        Assert.Empty(store.Load().Profiles);
+
+        var settings = store.Load();
+        settings.Profiles.Add(new Profile { CallsignId = "callsign-01", CallsignText = "JA1ZZZ", HdbPath = @"C:\Hamlog\HAMLOG.hdb", Direction = SyncDirection.ImportOnly, AutoSync = false });
+        store.Save(settings);
+
+        var p = Assert.Single(store.Load().Profiles);
+        Assert.Equal(("callsign-01", "JA1ZZZ", @"C:\Hamlog\HAMLOG.hdb", SyncDirection.ImportOnly, false),
+            (p.CallsignId, p.CallsignText, p.HdbPath, p.Direction, p.AutoSync));
     }
 }
