@@ -160,5 +160,5 @@ public sealed class StubState
     private static string Key(HamlogRecord r) => $"{r.Callsign.ToUpperInvariant()}|{r.Date}|{r.Time}";
 
     private static string Content(HamlogRecord r) => string.Join('\u001F', r.Callsign, r.Date, r.Time, r.IsUtc,
-        r.His, r.My, r.Freq, r.Mode, r.Code, r.Gl, r.Qsl.Trim(), r.Name, r.Qth, r.Remarks1.Trim(), r.Remarks2.Trim(), r.Dc12);
+        r.His, r.My, r.Freq, r.Mode, r.Code, r.Gl, r.Qsl, r.Name, r.Qth, r.Remarks1, r.Remarks2, r.Dc12);
 }

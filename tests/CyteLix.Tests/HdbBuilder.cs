@@ -79,10 +79,9 @@ public static class HdbBuilder
         return bytes;
     }
 
-    public static string Write(string dir, IReadOnlyList<HdbRow> rows, string name = "HAMLOG.hdb")
+    public static string Write(string dir, IReadOnlyList<HdbRow> rows)
     {
-        Directory.CreateDirectory(dir);
-        var path = Path.Combine(dir, name);
+        var path = Path.Combine(dir, "HAMLOG.hdb");
         File.WriteAllBytes(path, Build(rows));
         return path;
     }
