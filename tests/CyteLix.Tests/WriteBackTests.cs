@@ -61,6 +61,21 @@ public class WriteBackTests
     }
 
     [Fact]
+    public async Task Write_back_queues_only_the_updates_that_succeeded_for_the_ack()
+    {
+        // Record 9 is not in the HDB, so its update fails and must stay unacknowledged.
+        await using var stub = await StubServer.StartAsync(
+            [.. Seed, new() { RecordNo = 9, Callsign = "JA1DDD", Date = "24/05/02", Time = "0900", Remarks1 = "web edit" }]);
+        var (export, _, store, dir, _) = Services(await stub.SignedInClientAsync());
+        var hdb = HdbBuilder.Write(dir, Hdb);
+
+        var result = await export.SyncAsync(hdb, StubServer.CallsignId, DllDir);
+
+        Assert.Equal((1, 1), (result.Write!.Updated, result.Write.Errors.Count));
+        Assert.Equal([2L], store.LoadPendingAck(StubServer.CallsignId));
+    }
+
+    [Fact]
     public async Task Write_back_refuses_before_any_export_job_when_the_hdb_is_in_use_or_the_dll_is_missing()
     {
         await using var stub = await StubServer.StartAsync(Seed);

@@ -5,4 +5,8 @@ public sealed record HamlogWriteResult(
     int Appended,
     int Updated,
     int Skipped,
-    IReadOnlyList<string> Errors);
+    IReadOnlyList<string> Errors)
+{
+    /// <summary>更新に成功した既存レコードの番号（ack 待ちに積む対象）。</summary>
+    public IReadOnlyList<long> UpdatedRecordNos { get; init; } = [];
+}

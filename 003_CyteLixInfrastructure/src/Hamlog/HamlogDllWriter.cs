@@ -150,6 +150,7 @@ public sealed class HamlogDllWriter : IHamlogWriter
 
             var appended = 0;
             var updated = 0;
+            var updatedNos = new List<long>();
             var errors = new List<string>();
 
             try
@@ -171,6 +172,7 @@ public sealed class HamlogDllWriter : IHamlogWriter
                         {
                             UpdateRecord(th, th2, layout, r);
                             updated++;
+                            updatedNos.Add(r.RecordNo);
                         }
                     }
                     catch (Exception ex)
@@ -187,7 +189,7 @@ public sealed class HamlogDllWriter : IHamlogWriter
             }
 
             // Skipped is always 0; a failed record appears only in Errors.
-            return new HamlogWriteResult(appended, updated, 0, errors);
+            return new HamlogWriteResult(appended, updated, 0, errors) { UpdatedRecordNos = updatedNos };
         }
         finally
         {

@@ -106,11 +106,10 @@ public sealed class HamlogExportService
         progress?.Report($"{records.Count} 件を HAMLOG へ書き込み中...");
         var write = await _writer.WriteAsync(hdbPath, hamlogProgramDir, records, ct);
 
-        // 既存レコードの更新が 1 件以上あれば、更新対象のレコード番号を ack 待ちに積む。
+        // 既存レコードの更新が 1 件以上あれば、更新に成功したレコード番号だけを ack 待ちに積む。
         if (write.Updated > 0)
         {
-            await _store.AddPendingAckAsync(
-                callsignId, records.Where(r => !r.IsNew).Select(r => r.RecordNo), ct);
+            await _store.AddPendingAckAsync(callsignId, write.UpdatedRecordNos, ct);
         }
 
         var summary = $"追加 {write.Appended} / 更新 {write.Updated} / スキップ {write.Skipped}";
