@@ -127,7 +127,8 @@ public sealed class SyncOrchestrator : IDisposable
         // A second Start while running is ignored, so only one loop exists per token source.
         if (_cts is not null) return;
         _cts = new CancellationTokenSource();
-        _loop = Task.Run(() => LoopAsync(_cts.Token));
+        var token = _cts.Token;
+        _loop = Task.Run(() => LoopAsync(token));
     }
 
     /// <summary>監視ループを止める。実行中の同期はキャンセルされる。</summary>
@@ -160,9 +161,9 @@ public sealed class SyncOrchestrator : IDisposable
 
         // A manual sync while stopped runs without cancellation, so Stop cannot interrupt it.
         var ct = _cts?.Token ?? CancellationToken.None;
-        await RunCycleAsync(ct);
-        // Null only if RunCycleAsync returned early because another cycle took the gate between
-        // the check and the call.
+        // False when another cycle took the gate between the check and the call.
+        if (!await RunCycleAsync(ct))
+            return "同期処理が実行中です。";
         return LastResult ?? "同期が完了しました";
     }
 
@@ -211,11 +212,11 @@ public sealed class SyncOrchestrator : IDisposable
             SetWaitingState();
     }
 
-    private async Task RunCycleAsync(CancellationToken ct)
+    private async Task<bool> RunCycleAsync(CancellationToken ct)
     {
-        // Zero timeout: a cycle already running makes this call return at once instead of queueing
-        // a second cycle.
-        if (!await _gate.WaitAsync(0, ct)) return;
+        // Zero timeout: a cycle already running makes this call return false at once instead of
+        // queueing a second cycle.
+        if (!await _gate.WaitAsync(0, ct)) return false;
         var diagCycleId = _diag.BeginCycle(_callsignId);
         try
         {
@@ -224,9 +225,9 @@ public sealed class SyncOrchestrator : IDisposable
             _lastCycleStartUtc = DateTime.UtcNow; // 実行中も経過時間で次の開始を判定する
             SetState(SyncPhase.Syncing, "同期中…");
 
-            // Progress posts to the context captured here; from the loop thread that is the thread
-            // pool, so Changed may fire off the UI thread.
-            var progress = new Progress<string>(m => SetState(SyncPhase.Syncing, m));
+            // Reported in line on the reporting thread, so no report lands after the final state;
+            // Changed may fire off the UI thread.
+            var progress = new InlineProgress(m => SetState(SyncPhase.Syncing, m));
             var parts = new List<string>();
 
             // In Bidirectional mode import always runs before export, and an import exception
@@ -266,6 +267,7 @@ public sealed class SyncOrchestrator : IDisposable
             _diag.EndCycle(diagCycleId);
             _gate.Release();
         }
+        return true;
     }
 
     private void SetWaitingState()
@@ -287,5 +289,10 @@ public sealed class SyncOrchestrator : IDisposable
         // semaphore and throw.
         Stop();
         _gate.Dispose();
+    }
+
+    private sealed class InlineProgress(Action<string> report) : IProgress<string>
+    {
+        public void Report(string value) => report(value);
     }
 }
