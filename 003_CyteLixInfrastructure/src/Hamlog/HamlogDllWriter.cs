@@ -340,16 +340,16 @@ public sealed class HamlogDllWriter : IHamlogWriter
         };
 
         var map = new Dictionary<string, (int off, int size)>();
-        var pos2 = 0;
+        var offset = 0;
         // Fields are packed in declared order with no gaps; for example Calls of width 8 puts Date
         // at 8 and Time at 17.
         foreach (var (name, size) in fields)
         {
-            map[name] = (pos2, size);
-            pos2 += size;
+            map[name] = (offset, size);
+            offset += size;
         }
 
-        return new QsoLayout(map, pos2);
+        return new QsoLayout(map, offset);
     }
 
     private static byte[] ReadHeader(string hdbPath)
@@ -380,18 +380,18 @@ public sealed class HamlogDllWriter : IHamlogWriter
 
     private sealed class QsoLayout
     {
-        private readonly Dictionary<string, (int off, int size)> fq;
+        private readonly Dictionary<string, (int off, int size)> _fields;
 
         public QsoLayout(Dictionary<string, (int off, int size)> map, int qsoSize)
         {
-            fq = map;
+            _fields = map;
             QsoSize = qsoSize;
         }
 
         public int QsoSize { get; }
 
-        public (int off, int size) Get(string field) => fq[field];
+        public (int off, int size) Get(string field) => _fields[field];
 
-        public int Offset(string field) => fq[field].off;
+        public int Offset(string field) => _fields[field].off;
     }
 }

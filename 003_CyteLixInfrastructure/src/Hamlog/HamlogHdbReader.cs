@@ -113,14 +113,14 @@ public sealed class HamlogHdbReader : IHamlogReader
 
         int firstSpace = ignField.IndexOf(' ', start, end - start + 1);
         string suffix;
-        string pfx;
+        string portable;
 
         if (firstSpace < 0)
         {
             // トークンが 1 つだけ
-            pfx = ignField[start..(end + 1)];
+            portable = ignField[start..(end + 1)];
             // A single token starting at column 0 is glued directly onto CALLS with no slash.
-            if (start == 0) return prefix + pfx; // IGN が空白で始まらない → そのまま連結
+            if (start == 0) return prefix + portable; // IGN が空白で始まらない → そのまま連結
             suffix = string.Empty;
         }
         else
@@ -130,19 +130,19 @@ public sealed class HamlogHdbReader : IHamlogReader
             suffix = ignField[start..firstSpace];
             int last = end;
             while (ignField[last] != ' ') last--;
-            pfx = ignField[(last + 1)..(end + 1)];
+            portable = ignField[(last + 1)..(end + 1)];
         }
 
         string body = prefix + suffix;
         // With DC2 off the portable part goes after the callsign, for example CALLS "JA1" and IGN
         // " ABC 2" give "JA1ABC/2".
-        if ((dc12 & 0x0002) == 0) return body + "/" + pfx; // DC2 OFF: 末尾に付ける
+        if ((dc12 & 0x0002) == 0) return body + "/" + portable; // DC2 OFF: 末尾に付ける
 
-        int slash = pfx.IndexOf('/');
+        int slash = portable.IndexOf('/');
         // With DC2 on, a portable part containing '/' wraps the callsign, for example "7/P" with
         // "JA1ABC" gives "7/JA1ABC/P"; without '/' it becomes a prefix.
-        if (slash >= 0) return $"{pfx[..slash]}/{body}/{pfx[(slash + 1)..]}";
-        return pfx + "/" + body;
+        if (slash >= 0) return $"{portable[..slash]}/{body}/{portable[(slash + 1)..]}";
+        return portable + "/" + body;
     }
 
     // ---- フィールド単位の変換補助 ----

@@ -34,7 +34,7 @@ public sealed class SyncOrchestrator : IDisposable
     /// </summary>
     private static readonly TimeSpan ProductionCooldown = TimeSpan.FromMinutes(3);
     private static readonly TimeSpan NonProductionCooldown = TimeSpan.FromMinutes(1);
-    private static readonly TimeSpan LocalCheck = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan CheckInterval = TimeSpan.FromSeconds(5);
 
     private readonly TimeSpan _cooldown;
     private readonly IHamlogWriter _writer;
@@ -186,7 +186,7 @@ public sealed class SyncOrchestrator : IDisposable
                 SetState(SyncPhase.Error, "監視エラー: " + ex.Message);
             }
 
-            try { await Task.Delay(LocalCheck, ct); }
+            try { await Task.Delay(CheckInterval, ct); }
             catch (OperationCanceledException) { break; }
         }
     }
