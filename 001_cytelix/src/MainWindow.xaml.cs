@@ -109,7 +109,7 @@ public partial class MainWindow : Window
 
     private void BrowseHamlogDir_Click(object sender, RoutedEventArgs e)
     {
-        Microsoft.Win32.OpenFolderDialog dialog = new()
+        OpenFolderDialog dialog = new()
         {
             Title = "HAMLOG のインストールフォルダ（Hamlog50.dll の場所）を選択",
         };

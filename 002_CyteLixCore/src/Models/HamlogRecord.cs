@@ -67,5 +67,5 @@ public sealed class HamlogRecord
     /// <summary>
     /// 元レコードのバイト列。
     /// </summary>
-    public System.ReadOnlyMemory<byte> RawRecord { get; init; }
+    public ReadOnlyMemory<byte> RawRecord { get; init; }
 }

@@ -1,5 +1,3 @@
-using CyteLix.Core.Models;
-
 namespace CyteLix.Core.Sync;
 
 /// <summary>
